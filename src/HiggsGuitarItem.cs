@@ -292,7 +292,7 @@ namespace HiggsGuitar
                 // The local player's own copy is hidden only if its player model is known and
                 // showing it is turned off.
                 bool hidden = owner == local && !Plugin.ShowOwnOnBack.Value
-                    && owner.thisPlayerModel != null;
+                    && owner.thisPlayerModel != null && !OutsideView.Active;
                 // Hidden means shadows only on a suit, or the body model's own shadow mode
                 // otherwise, so the guitar shadow matches what the body casts.
                 backRenderer.shadowCastingMode = !hidden ? ShadowCastingMode.On
@@ -557,7 +557,7 @@ namespace HiggsGuitar
             // view arms found.
             bool ownFirstPerson = GameNetworkManager.Instance != null
                 && player == GameNetworkManager.Instance.localPlayerController
-                && player.gameplayCamera != null && viewLeft.Valid && viewRight.Valid;
+                && player.gameplayCamera != null && viewLeft.Valid && viewRight.Valid && !OutsideView.Active;
 
             float t = Time.time - useStart;
             Vector3 position;

@@ -30,6 +30,9 @@ namespace HiggsGuitar
 
         private static bool reported;
 
+        private struct BeforeLateUpdate { }
+        private struct AfterLateUpdate { }
+
         internal static void Install()
         {
             PlayerLoopSystem root = PlayerLoop.GetCurrentPlayerLoop();
