@@ -263,7 +263,7 @@ namespace Example
                     break;
                 case "turret":
                     var turret = new GameObject("Turret " + spawned).AddComponent<Turret>();
-                    turret.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+                    turret.gameObject.AddComponent<Rigidbody>();
                     Box(turret.transform, 21, new Vector3(0.6f, 1.2f, 0.6f));
                     turret.transform.SetPositionAndRotation(at, facing);
                     break;
@@ -335,6 +335,7 @@ namespace Example
                 Console.WriteLine($"{turret.name}: {turret.turretMode}");
             foreach (PlayerControllerB player in Object.FindObjectsOfType<PlayerControllerB>())
                 Console.WriteLine($"{player.playerUsername}: health {player.health}");
+            Console.WriteLine($"sound waves: {Object.FindObjectsOfType<SonicWave>().Length}");
             Console.WriteLine($"camera shakes: {HUDManager.Instance.shakes}" + (HUDManager.Instance.shakes > 0 ? $" (last {HUDManager.Instance.lastShake})" : ""));
         }
 
@@ -361,7 +362,7 @@ namespace Example
         private static void GuitarStatus(HiggsGuitarItem guitar)
         {
             PlayerControllerB holder = guitar.playerHeldBy;
-            string where = holder == null ? $"lying at {guitar.transform.position}" + (guitar.isInShipRoom ? " on the ship" : "")
+            string where = holder == null ? $"{(guitar.isInShipRoom ? "on the ship" : "on the floor")} at {guitar.transform.position}"
                 : guitar.isPocketed ? $"in {holder.playerUsername}'s inventory" : $"in {holder.playerUsername}'s hands";
             Console.WriteLine($"guitar: {where}; battery {guitar.insertedBattery.charge * 100f:0}%; posed {(Peek<bool>(guitar, "posed") ? "yes" : "no")}");
             if (holder != null && !guitar.isPocketed)

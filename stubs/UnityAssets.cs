@@ -85,7 +85,6 @@ namespace UnityEngine
         public void SetTextureOffset(string property, Vector2 offset) => offsets[property] = offset;
         public bool HasProperty(string property) => floats.ContainsKey(property) || colors.ContainsKey(property) || textures.ContainsKey(property);
         public void EnableKeyword(string keyword) => shaderKeywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => shaderKeywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
     }
 
@@ -93,7 +92,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public void SetColor(string property, Color value) => colors[property] = value;
-        public Color GetColor(string property) => colors.TryGetValue(property, out Color c) ? c : default;
     }
 
     public class Texture : Object
@@ -109,7 +107,6 @@ namespace UnityEngine
         private Color32[] pixels;
         public TextureFormat format;
         public bool mipmap, linear;
-        public bool isReadable => pixels != null;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
@@ -217,15 +214,11 @@ namespace UnityEngine
         public Mesh sharedMesh;
     }
 
-    public class Camera : Behaviour
-    {
-        public float fieldOfView = 60f;
-    }
+    public class Camera : Behaviour { }
 
     public class Light : Behaviour
     {
         public Color color = Color.white;
-        public float intensity = 1f;
     }
 
     // A humanoid avatar: which bone of the model stands for which human bone, by name.

@@ -195,8 +195,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -248,8 +246,6 @@ namespace UnityEngine
             if (parentTransform != null) point = parentTransform.InverseTransformPoint(point);
             return Divide(Quaternion.Inverse(localRotation) * (point - localPosition), localScale);
         }
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
 

@@ -13,10 +13,7 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic;
-    }
+    public class Rigidbody : Component { }
 
     public abstract class Collider : Component
     {

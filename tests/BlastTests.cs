@@ -10,12 +10,15 @@ namespace HiggsGuitar.Tests
         public void TheBlastHurtsAndStunsEnemiesInTheCone()
         {
             Game.Fresh();
-            string output = Game.Run("buy grab spawn enemy 0 3 5 spawn enemy 0 9 5 spawn enemy 6 2 5 use wait 0.3 status");
+            string output = Game.Run("buy grab spawn enemy 0 3 5 spawn enemy 0 9 5 spawn enemy 6 2 5 spawn enemy 0 25 5 use wait 0.3 status");
             Assert.Contains("Enemy 1: 3 hp, stunned", output);
             Assert.Contains("Enemy 2: 4 hp, stunned", output);
-            Assert.Contains("Enemy 3: 5 hp, not stunned", output);
+            Assert.Contains("Enemy 3: 5 hp, not stunned, heard a noise", output);
+            Assert.Contains("Enemy 4: 5 hp, not stunned\n", output.Replace("\r", ""));
+            Assert.DoesNotContain("sound waves: 0", output);
             Assert.Contains("camera shakes: 1 (last Big)", output);
             Assert.Contains("blast sound: playing guitar_blast_1", output);
+            Assert.Contains("sound waves: 0", Game.Run("wait 1.5 status"));
         }
 
         [Fact]
