@@ -316,7 +316,7 @@ namespace Example
 
         public static HiggsGuitarItem[] Guitars() => Object.FindObjectsOfType<HiggsGuitarItem>();
 
-        private static T Peek<T>(object target, string field) =>
+        public static T Peek<T>(object target, string field) =>
             (T)typeof(HiggsGuitarItem).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
         private void Status()
@@ -385,11 +385,11 @@ namespace Example
         }
 
         // Each hand in the guitar's frame (the neck runs along +Z, the strings face +Y).
-        private static string Hands(HiggsGuitarItem guitar, SkinnedMeshRenderer rig)
-        {
-            Transform left = rig.bones.First(b => b.name == "hand.L"), right = rig.bones.First(b => b.name == "hand.R");
-            return $"left {guitar.transform.InverseTransformPoint(left.position)}, right {guitar.transform.InverseTransformPoint(right.position)}";
-        }
+        private static string Hands(HiggsGuitarItem guitar, SkinnedMeshRenderer rig) =>
+            $"left {OnGuitar(guitar, rig, "hand.L")}, right {OnGuitar(guitar, rig, "hand.R")}";
+
+        public static Vector3 OnGuitar(HiggsGuitarItem guitar, SkinnedMeshRenderer rig, string bone) =>
+            guitar.transform.InverseTransformPoint(rig.bones.First(b => b.name == bone).position);
 
         private static string Fire(HiggsGuitarItem guitar)
         {

@@ -135,7 +135,7 @@ public class WalkieTalkie : GrabbableObject
     public static void TransmitOneShotAudio(AudioSource audioSource, AudioClip clip, float vol = 1f)
     {
         foreach (WalkieTalkie walkie in FindObjectsOfType<WalkieTalkie>())
-            if (walkie.isBeingUsed && walkie.GetComponent<AudioSource>() != null) walkie.GetComponent<AudioSource>().PlayOneShot(clip, vol);
+            if (walkie.isBeingUsed) walkie.GetComponent<AudioSource>()?.PlayOneShot(clip, vol);
     }
 }
 

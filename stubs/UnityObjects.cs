@@ -64,7 +64,7 @@ namespace UnityEngine
             Cloner.Clone(original, parent, worldPositionStays);
 
         public static T[] FindObjectsOfType<T>() where T : Component =>
-            Live.OfType<T>().Where(c => !c.destroyed && c.gameObject.activeInHierarchy).ToArray();
+            Live.OfType<T>().Where(c => c.gameObject.activeInHierarchy).ToArray();
     }
 
     public sealed class GameObject : Object

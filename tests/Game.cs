@@ -42,12 +42,9 @@ namespace HiggsGuitar.Tests
 
         internal static HiggsGuitarItem Guitar => Host.Guitars().Single();
 
-        internal static T Peek<T>(object target, string field) =>
-            (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        internal static T Peek<T>(string field) => Host.Peek<T>(Guitar, field);
 
-        // Where a bone of the rig is in the guitar's frame.
-        internal static Vector3 OnGuitar(SkinnedMeshRenderer rig, string bone) =>
-            Guitar.transform.InverseTransformPoint(rig.bones.First(b => b.name == bone).position);
+        internal static Vector3 OnGuitar(SkinnedMeshRenderer rig, string bone) => Host.OnGuitar(Guitar, rig, bone);
 
         internal static void Near(Vector3 expected, Vector3 actual, float within) =>
             Assert.True(Vector3.Distance(expected, actual) < within, $"expected {expected}, was {actual}");
@@ -67,9 +64,11 @@ namespace HiggsGuitar.Tests
         internal static string Isolated(string commands, bool pipeline = true, Action<string> prepare = null)
         {
             string folder = Folder();
-            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-                if (file.EndsWith(".dll") && !Path.GetFileName(file).StartsWith("HiggsGuitar.Tests") || Path.GetFileName(file).StartsWith("guitar_"))
-                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            // The example, the plug-in, the stand-ins and what they load.
+            foreach (string file in new[] { "Example.dll", "HiggsGuitar.dll", "Stubs.dll", "StbImageSharp.dll" }
+                         .Select(name => Path.Combine(AppContext.BaseDirectory, name))
+                         .Concat(Directory.GetFiles(AppContext.BaseDirectory, "guitar_*")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             prepare?.Invoke(folder);
             var context = new RunContext(folder);
             try

@@ -25,7 +25,7 @@ namespace HiggsGuitar.Tests
         private static PlayerControllerB Other() =>
             Object.FindObjectsOfType<PlayerControllerB>().Single(p => p.playerUsername == "Player 1");
 
-        private static GameObject Back() => Game.Peek<GameObject>(Game.Guitar, "backVisual");
+        private static GameObject Back() => Game.Peek<GameObject>("backVisual");
 
         [Fact]
         public void PocketingHangsTheGuitarOnTheBackAsBackSays()
@@ -83,7 +83,7 @@ namespace HiggsGuitar.Tests
             Assert.InRange(left.z, 0.3f, 0.7f);
             Other().gameObject.AddComponent<ModelReplacement.BodyReplacementBase>();
             Game.Run("wait 2");
-            Assert.True(Game.Peek<Vector3>(Game.Guitar, "modelShift").magnitude > 0.02f);
+            Assert.True(Game.Peek<Vector3>("modelShift").magnitude > 0.02f);
         }
 
         [Fact]

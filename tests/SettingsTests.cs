@@ -13,9 +13,9 @@ namespace HiggsGuitar.Tests
             Assert.Contains("Settings file changed, reloaded.", output);
             Assert.Contains("Enemy 1: 7 hp", output);
             Game.Run("pocket wait 1");
-            Vector3 before = Game.Peek<GameObject>(Game.Guitar, "backVisual").transform.localPosition;
+            Vector3 before = Game.Peek<GameObject>("backVisual").transform.localPosition;
             Game.Run("set Back.Height=0 wait 2");
-            Assert.True(Game.Peek<GameObject>(Game.Guitar, "backVisual").transform.localPosition.y > before.y + 0.3f);
+            Assert.True(Game.Peek<GameObject>("backVisual").transform.localPosition.y > before.y + 0.3f);
         }
 
         [Fact]
