@@ -229,6 +229,8 @@ namespace Example
         // The skin's bind poses: each bone's rest placement in the model's space, inverted.
         private static SkinnedMeshRenderer Skin(GameObject model, List<Transform> bones)
         {
+            // The game's player animates both; with no clips the animator holds the rest pose.
+            model.AddComponent<Animator>();
             var skin = model.AddComponent<SkinnedMeshRenderer>();
             skin.bones = bones.ToArray();
             skin.sharedMesh = new Mesh { bindposes = bones.Select(b => b.worldToLocalMatrix * model.transform.localToWorldMatrix).ToArray() };

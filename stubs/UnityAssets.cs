@@ -232,6 +232,19 @@ namespace UnityEngine
     {
         public Avatar avatar;
         public bool isHuman => avatar != null && avatar.isHuman;
+        // The pose it animates: with no clips, the placement its bones had when it started.
+        private (Transform bone, Vector3 position, Quaternion rotation)[] pose;
+
+        // Puts the bones back into the animated pose, as the animation step does each frame.
+        internal void Animate()
+        {
+            pose = pose ?? GetComponentsInChildren<Transform>(true).Where(t => t != transform).Select(t => (t, t.localPosition, t.localRotation)).ToArray();
+            foreach ((Transform bone, Vector3 position, Quaternion rotation) in pose)
+            {
+                bone.localPosition = position;
+                bone.localRotation = rotation;
+            }
+        }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) =>
             isHuman && avatar.humanBones.TryGetValue(humanBoneId, out string bone)

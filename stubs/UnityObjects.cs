@@ -395,7 +395,7 @@ namespace UnityEngine
                 if (behaviour.started && Runs(behaviour)) Send(behaviour, message);
         }
 
-        /// <summary>One frame: Start, the player loop's steps (Update, the PreLateUpdate steps), rendering, then the deferred destroys.</summary>
+        /// <summary>One frame: Start, the player loop's steps (Update, the PreLateUpdate steps with the animation), rendering, then the deferred destroys.</summary>
         public static void Step(float deltaTime)
         {
             Time.frameCount++;
@@ -412,6 +412,8 @@ namespace UnityEngine
                 foreach (LowLevel.PlayerLoopSystem step in phase.subSystemList)
                 {
                     if (step.type == typeof(PlayerLoop.Update.ScriptRunBehaviourUpdate)) Each("Update");
+                    else if (step.type == typeof(PlayerLoop.PreLateUpdate.DirectorUpdateAnimationEnd))
+                        foreach (Animator animator in Object.FindObjectsOfType<Animator>().Where(a => a.enabled)) animator.Animate();
                     else if (step.type == typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)) Each("LateUpdate");
                     else step.updateDelegate?.Invoke();
                 }
@@ -462,7 +464,11 @@ namespace UnityEngine.LowLevel
             subSystemList = new[]
             {
                 new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Update), subSystemList = new[] { new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate) } } },
-                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate), subSystemList = new[] { new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate) } } },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate), subSystemList = new[]
+                {
+                    new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate.DirectorUpdateAnimationEnd) },
+                    new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate) },
+                } },
             }
         };
 
@@ -481,7 +487,11 @@ namespace UnityEngine.LowLevel
 namespace UnityEngine.PlayerLoop
 {
     public struct Update { public struct ScriptRunBehaviourUpdate { } }
-    public struct PreLateUpdate { public struct ScriptRunBehaviourLateUpdate { } }
+    public struct PreLateUpdate
+    {
+        public struct DirectorUpdateAnimationEnd { }
+        public struct ScriptRunBehaviourLateUpdate { }
+    }
 }
 
 namespace UnityEngine.Events

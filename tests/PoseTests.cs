@@ -81,6 +81,10 @@ namespace HiggsGuitar.Tests
             Vector3 left = Game.OnGuitar(Other().thisPlayerModel, "hand.L");
             Game.Near(new Vector3(0.055f, -0.1f, left.z), left, 0.02f);
             Assert.InRange(left.z, 0.3f, 0.7f);
+            // The strum turns the waist on top of the animated pose, which the animator puts back.
+            Other().ActivateItem();
+            Game.Run("wait 2");
+            Game.Near(new Vector3(Plugin.HoldRight.Value, Plugin.HoldUp.Value, Plugin.HoldForward.Value), FromChest(Other()), 0.01f);
             Other().gameObject.AddComponent<ModelReplacement.BodyReplacementBase>();
             Game.Run("wait 2");
             Assert.True(Game.Peek<Vector3>("modelShift").magnitude > 0.02f);
@@ -117,12 +121,12 @@ namespace HiggsGuitar.Tests
         }
 
         [Fact]
-        public void PoseLoopPutsItsStepsAroundLateUpdateOnce()
+        public void PoseLoopPutsItsStepsAroundLateUpdateOnceAfterTheAnimation()
         {
             Assert.NotNull(Game.Host);
             Game.Capture(PoseLoop.Install);
             PlayerLoopSystem late = PlayerLoop.GetCurrentPlayerLoop().subSystemList.Single(s => s.type == typeof(UnityEngine.PlayerLoop.PreLateUpdate));
-            Assert.Equal(new[] { "BeforeLateUpdate", "ScriptRunBehaviourLateUpdate", "AfterLateUpdate" }, late.subSystemList.Select(s => s.type.Name));
+            Assert.Equal(new[] { "DirectorUpdateAnimationEnd", "BeforeLateUpdate", "ScriptRunBehaviourLateUpdate", "AfterLateUpdate" }, late.subSystemList.Select(s => s.type.Name));
         }
     }
 }
