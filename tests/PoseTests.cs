@@ -83,7 +83,7 @@ namespace HiggsGuitar.Tests
             Assert.InRange(left.z, 0.3f, 0.7f);
             // The strum turns the waist on top of the animated pose, which the animator puts back.
             Other().ActivateItem();
-            Game.Run("wait 2");
+            Game.Run("wait 1");
             Game.Near(new Vector3(Plugin.HoldRight.Value, Plugin.HoldUp.Value, Plugin.HoldForward.Value), FromChest(Other()), 0.01f);
             Other().gameObject.AddComponent<ModelReplacement.BodyReplacementBase>();
             Game.Run("wait 2");
