@@ -490,8 +490,8 @@ namespace HiggsGuitar
             // for all items here.
             if (PoseLoop.LastFrame != Time.frameCount)
             {
-                Pose(false);
-                Pose(true);
+                PoseLoop.LastFrame = Time.frameCount;
+                PoseAll(false);
                 PoseAll(true);
             }
         }

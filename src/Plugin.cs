@@ -321,15 +321,15 @@ namespace HiggsGuitar
                 }
                 else if (stamp != configStamp)
                 {
-                    configStamp = stamp;
                     // The file is reloaded before ApplySettings so the new values are the ones
-                    // applied.
+                    // applied. The time is kept only after that, so a failed reload is tried again.
                     Instance.Config.Reload();
                     ApplySettings();
+                    configStamp = stamp;
                     Log.LogInfo("Settings file changed, reloaded.");
                 }
             }
-            catch (Exception) { }
+            catch (Exception e) { Log.LogWarning("The settings file could not be reloaded: " + e.Message); }
         }
     }
 

@@ -20,7 +20,8 @@ namespace HiggsGuitar
     public static partial class PoseLoop
     {
         /// <summary>
-        /// Frame of the last before-step run, or -1 if it has not run yet.
+        /// Frame of the last before-pass run, by the before-step or the LateUpdate fallback, or -1
+        /// if it has not run yet.
         /// </summary>
         internal static int LastFrame = -1;
         /// <summary>
