@@ -60,10 +60,10 @@ namespace HiggsGuitar
 
             // The incoming rotations are captured before anything is written, so partial weight
             // can blend back toward them.
-            Quaternion aim = Upper.rotation;
-            Quaternion bentL = Lower.rotation;
-            Quaternion trimmed = Hand.rotation;
-            Quaternion aimD = Shoulder != null ? Shoulder.rotation : Quaternion.identity;
+            Quaternion upperBefore = Upper.rotation;
+            Quaternion lowerBefore = Lower.rotation;
+            Quaternion handBefore = Hand.rotation;
+            Quaternion shoulderBefore = Shoulder != null ? Shoulder.rotation : Quaternion.identity;
 
             float chainParts = Vector3.Distance(Upper.position, Lower.position)
                              + Vector3.Distance(Lower.position, Hand.position);
@@ -114,10 +114,10 @@ namespace HiggsGuitar
                 // The solved rotations are kept before the blend overwrites them.
                 Quaternion u = Upper.rotation, l = Lower.rotation;
                 if (Shoulder != null)
-                    Shoulder.rotation = Quaternion.Slerp(aimD, Shoulder.rotation, weight);
-                Upper.rotation = Quaternion.Slerp(aim, u, weight);
-                Lower.rotation = Quaternion.Slerp(bentL, l, weight);
-                Hand.rotation = Quaternion.Slerp(trimmed, hand, weight);
+                    Shoulder.rotation = Quaternion.Slerp(shoulderBefore, Shoulder.rotation, weight);
+                Upper.rotation = Quaternion.Slerp(upperBefore, u, weight);
+                Lower.rotation = Quaternion.Slerp(lowerBefore, l, weight);
+                Hand.rotation = Quaternion.Slerp(handBefore, hand, weight);
             }
 
             if (Shoulder != null)
