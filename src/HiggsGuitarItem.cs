@@ -641,27 +641,27 @@ namespace HiggsGuitar
             Vector3 bodyWrist = bodyWristTarget + bodyDown * (modelSlide * (1f - bodyInto));
             if (handsFound && bodyInto < 0.02f)
             {
-                var verdict = Quaternion.FromToRotation(bodyGrip - bodyWrist, modelLeftHand.position - modelRightHand.position);
+                var fit = Quaternion.FromToRotation(bodyGrip - bodyWrist, modelLeftHand.position - modelRightHand.position);
                 // Rotations of 30 degrees or more are ignored as implausible fits.
-                if (Quaternion.Angle(Quaternion.identity, verdict) < 30f)
-                    modelTurn = Quaternion.Slerp(modelTurn, back * verdict * bodyFrame, approach);
+                if (Quaternion.Angle(Quaternion.identity, fit) < 30f)
+                    modelTurn = Quaternion.Slerp(modelTurn, back * fit * bodyFrame, approach);
             }
-            Quaternion strengthless = bodyFrame * modelTurn * back;
+            Quaternion worldTurn = bodyFrame * modelTurn * back;
             if (handsFound)
             {
-                Vector3 bodyGripS = bodyPosition + strengthless * (bodyGrip - bodyPosition);
-                Vector3 bodyWristS = bodyPosition + strengthless * (bodyWrist - bodyPosition);
+                Vector3 turnedGrip = bodyPosition + worldTurn * (bodyGrip - bodyPosition);
+                Vector3 turnedWrist = bodyPosition + worldTurn * (bodyWrist - bodyPosition);
                 float neckSide = 1f - bodyInto;
                 // Average of the grip error and the strum error; the strum error is weighted down
                 // as the hand thrusts out.
-                Vector3 desired = (modelLeftHand.position - bodyGripS + (modelRightHand.position - bodyWristS) * neckSide) / (1f + neckSide);
+                Vector3 desired = (modelLeftHand.position - turnedGrip + (modelRightHand.position - turnedWrist) * neckSide) / (1f + neckSide);
                 shift = back * desired;
                 // Shifts over 0.6 m are treated as a bad fit and dropped.
                 if (shift.sqrMagnitude > 0.36f) shift = Vector3.zero;
             }
             modelShift = Vector3.Lerp(modelShift, shift, approach);
             posedPosition = bodyPosition + bodyFrame * modelShift;
-            posedRotation = strengthless * bodyRotation;
+            posedRotation = worldTurn * bodyRotation;
             transform.SetPositionAndRotation(posedPosition, posedRotation);
         }
 
@@ -739,7 +739,7 @@ namespace HiggsGuitar
             waist.rotation = Quaternion.AngleAxis(pitch, upAxis) * Quaternion.AngleAxis(yaw, side) * waist.rotation;
             if (head != null)
             {
-                float nod = 15f * HandPose.Bump(StrumEnd, 0.19999999f, 0.47f, t) * poseWeight;
+                float nod = 15f * HandPose.Bump(StrumEnd, 0.2f, 0.47f, t) * poseWeight;
                 nod += solo * 16f * (0.5f + 0.5f * Mathf.Sin(SoloTime * Mathf.PI * 2f * 2.3f));
                 head.rotation = Quaternion.AngleAxis(-pitch * 0.85f, upAxis) * Quaternion.AngleAxis(nod, side) * head.rotation;
             }
@@ -1123,24 +1123,24 @@ namespace HiggsGuitar
             float reach = Vector3.Distance(head, impact) + 0.5f;
             float cone = Mathf.Clamp(Plugin.FireAngle.Value * 0.5f, 2f, 80f);
             float splash = Mathf.Max(0f, Plugin.FireSplash.Value);
-            int mask = 0x80000;
-            if (Plugin.FriendlyFire.Value) mask |= 1 << 3;
-            var spared = new List<Collider>();
+            int mask = 1 << EnemiesLayer;
+            if (Plugin.FriendlyFire.Value) mask |= 1 << PlayersLayer;
+            var caught = new List<Collider>();
             foreach (Collider collider in Physics.OverlapSphere(head, reach, mask, QueryTriggerInteraction.Collide))
             {
                 // Discarded distance; only cone membership matters here.
                 if (collider == null || !InCone(collider, head, aim, reach, cone, out float _)) continue;
-                spared.Add(collider);
+                caught.Add(collider);
             }
             // Also catches targets around the impact point, without duplicates.
             if (splash > 0f)
                 foreach (Collider collider in Physics.OverlapSphere(impact, splash, mask, QueryTriggerInteraction.Collide))
                 {
-                    if (collider != null && !spared.Contains(collider)) spared.Add(collider);
+                    if (collider != null && !caught.Contains(collider)) caught.Add(collider);
                 }
             var done = new List<EnemyAI>();
             var seen = new List<PlayerControllerB>();
-            foreach (Collider collider in spared)
+            foreach (Collider collider in caught)
             {
                 if (collider.transform.IsChildOf(player.transform)) continue;
                 var target = collider.GetComponent<EnemyAICollisionDetect>();
