@@ -161,16 +161,16 @@ namespace HiggsGuitar
             collider.size = Bounds.size + new Vector3(0.02f, 0.06f, 0.02f);
             collider.isTrigger = false;
 
-            AudioSource gun = prefab.AddComponent<AudioSource>();
-            SetUpSource(gun, 3f, 18f);
+            AudioSource itemAudio = prefab.AddComponent<AudioSource>();
+            SetUpSource(itemAudio, 3f, 18f);
 
-            GameObject duct = new GameObject("BlastAudio");
-            duct.layer = PropsLayer;
-            duct.transform.SetParent(prefab.transform, false);
+            GameObject blast = new GameObject("BlastAudio");
+            blast.layer = PropsLayer;
+            blast.transform.SetParent(prefab.transform, false);
             // The blast sound sits halfway to the muzzle and the solo at 30% of it, so both move
             // with the model's length.
-            duct.transform.localPosition = Muzzle * 0.5f;
-            SetUpSource(duct.AddComponent<AudioSource>(), 5f, 70f);
+            blast.transform.localPosition = Muzzle * 0.5f;
+            SetUpSource(blast.AddComponent<AudioSource>(), 5f, 70f);
 
             GameObject solo = new GameObject("SoloAudio");
             solo.layer = PropsLayer;
