@@ -49,8 +49,8 @@ namespace HiggsGuitar
                 var core = Plugin.ParseColour(Plugin.FireColorB.Value, new Color(0.63f, 0.25f, 1f));
                 var glow = Plugin.ParseColour(Plugin.FireColorA.Value, new Color(0.23f, 0.36f, 1f));
                 beam = new GameObject("HiggsGuitarBeam");
-                beamCoreMaterial = SonicWave.BeamMaterial((Color.Lerp(core, Color.white, 0.2f)) * 1.5f);
-                beamGlowMaterial = SonicWave.BeamMaterial((Color.Lerp(glow, core, 0.5f)) * 0.5f);
+                beamCoreMaterial = SonicWave.BeamMaterial(Color.Lerp(core, Color.white, 0.2f) * 1.5f);
+                beamGlowMaterial = SonicWave.BeamMaterial(Color.Lerp(glow, core, 0.5f) * 0.5f);
                 beamCore = MakeTube(beam.transform, beamCoreMaterial);
                 beamGlow = MakeTube(beam.transform, beamGlowMaterial);
             }

@@ -413,10 +413,10 @@ namespace HiggsGuitar
                         // Round (a circle, not a diamond), falling off from
                         // a white core.
                         var dx = (x + 0.5f) / 32f * 2f - 1f;
-                        var dz = (y + 0.5f) / 32f * 2f - 1f;
+                        var dy = (y + 0.5f) / 32f * 2f - 1f;
                         // Distance from the centre on a circle of radius 1. Corners outside the
                         // circle clamp to 0.
-                        var d = Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dz * dz));
+                        var d = Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy));
                         // Brightness falls off with the square of (1 − distance). For example, the
                         // centre is near 255 and half-way out is 64.
                         var v = (byte)Mathf.RoundToInt(255f * d * d);
@@ -428,9 +428,9 @@ namespace HiggsGuitar
 
             var m = BuildMaterial();
             m.name = "HiggsGuitarFire";
-            m.SetTexture(unlit ? "_UnlitColorMap" : "_EmissiveColorMap", puff);
+            m.SetTexture(TextureSlot, puff);
             // The puff glows at 0.6 of the wave brightness setting.
-            m.SetColor(unlit ? "_UnlitColor" : "_EmissiveColor", colour * Mathf.Max(0f, Plugin.WaveBrightness.Value) * 0.6f);
+            m.SetColor(ColourSlot, colour * Mathf.Max(0f, Plugin.WaveBrightness.Value) * 0.6f);
             return m;
         }
 
@@ -468,7 +468,7 @@ namespace HiggsGuitar
             var m = BuildMaterial();
             m.name = "HiggsGuitarBeam";
             m.SetTexture(TextureSlot, streaks);
-            m.SetColor(unlit ? "_UnlitColor" : "_EmissiveColor", colour * Mathf.Max(0f, Plugin.WaveBrightness.Value));
+            m.SetColor(ColourSlot, colour * Mathf.Max(0f, Plugin.WaveBrightness.Value));
             return m;
         }
 

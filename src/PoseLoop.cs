@@ -17,7 +17,7 @@ namespace HiggsGuitar
     /// <br />
     /// 2. After LateUpdate, so scripts running in LateUpdate cannot overwrite the pose.
     /// </remarks>
-    public static partial class PoseLoop
+    public static class PoseLoop
     {
         /// <summary>
         /// Frame of the last before-pass run, by the before-step or the LateUpdate fallback, or -1
